@@ -40,6 +40,7 @@ public static extern unsafe ushort* SysAllocStringByteLen(sbyte* psz, uint len);
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int VariantCopy(tagVARIANT* pvargDest, tagVARIANT* pvargSrc);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void free(void* memory);
@@ -52,18 +53,22 @@ public static extern void NativeHookAlpha();
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern int CryptReleaseContext(uint hProv, uint dwFlags);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* @new(uint size);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void DeleteArray(void* memory);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* NewArray(uint size);
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int CryptEncrypt(uint hKey, uint hHash, int Final, uint dwFlags, byte* pbData, uint* pdwDataLen, uint dwBufLen);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void delete(void* memory);
@@ -82,36 +87,46 @@ public static extern unsafe int CryptDeriveKey(uint hProv, uint Algid, uint hBas
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int CryptHashData(uint hHash, byte* pbData, uint dwDataLen, uint dwFlags);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe uint wcslen(ushort* text);
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int CryptCreateHash(uint hProv, uint Algid, uint hKey, uint dwFlags, uint* phHash);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* memmove(void* dst, void* src, uint len);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe uint SizeofResource(HINSTANCE__* hModule, HRSRC__* hResInfo);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* LockResource(void* hResData);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* LoadResource(HINSTANCE__* hModule, HRSRC__* hResInfo);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe HRSRC__* FindResourceW(HINSTANCE__* hModule, ushort* lpName, ushort* lpType);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe HRSRC__* FindResourceExW(HINSTANCE__* hModule, ushort* lpType, ushort* lpName, ushort wLanguage);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe HINSTANCE__* GetHInstanceAt(CAtlBaseModule* module, int index);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int InterlockedIncrement(int* addend);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int InterlockedDecrement(int* addend);
@@ -160,6 +175,7 @@ public static extern unsafe void VariantInit(tagVARIANT* pvarg);
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* CoTaskMemAlloc(uint cb);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* malloc(uint size);
@@ -169,9 +185,11 @@ public static extern uint GetLastError();
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int GetErrorInfo(uint dwReserved, IErrorInfo** pperrinfo);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void* LocalFree(void* hMem);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe uint FormatMessageW(uint dwFlags, void* lpSource, uint dwMessageId, uint dwLanguageId, ushort* lpBuffer, uint nSize, sbyte** Arguments);
@@ -190,18 +208,22 @@ public static extern void NativeHookEpsilon();
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int MultiByteToWideChar(uint CodePage, uint dwFlags, sbyte* lpMultiByteStr, int cchMultiByte, ushort* lpWideCharStr, int cchWideChar);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int WideCharToMultiByte(uint CodePage, uint dwFlags, ushort* lpWideCharStr, int cchWideChar, sbyte* lpMultiByteStr, int cchMultiByte, sbyte* lpDefaultChar, int* lpUsedDefaultChar);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int _vscwprintf(ushort* pszFormat, sbyte* args);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int vswprintf(ushort* pszBuffer, ushort* pszFormat, sbyte* args);
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int lstrlenW(ushort* text);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int GetComputerNameW(ushort* buffer, uint* size);
@@ -211,21 +233,25 @@ public static extern unsafe int lstrlenA(sbyte* text);
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern void NativeHookZeta();
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int RpcBindingFree(void** binding);
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int RpcBindingSetAuthInfoW(void* binding, ushort* serverPrincipalName, uint authnLevel, uint authnService, void* authIdentity, uint authzService);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int RpcStringFreeW(ushort** text);
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern void Sleep(uint milliseconds);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int RpcBindingFromStringBindingW(ushort* stringBinding, void** binding);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe int RpcStringBindingComposeW(ushort* objectUuid, ushort* protocolSequence, ushort* networkAddress, ushort* endPoint, ushort* options, ushort** stringBinding);
@@ -238,6 +264,7 @@ public static extern void NativeHookTheta();
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern void NativeHookIota();
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void NdrFreeBuffer(_MIDL_STUB_MESSAGE* stubMessage);
@@ -247,21 +274,27 @@ public static extern unsafe byte* NdrPointerUnmarshall(_MIDL_STUB_MESSAGE* stubM
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void NdrConvert(_MIDL_STUB_MESSAGE* stubMessage, byte* format);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe byte* NdrSendReceive(_MIDL_STUB_MESSAGE* stubMessage, byte* bufferEnd);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe byte* NdrConformantStringMarshall(_MIDL_STUB_MESSAGE* stubMessage, byte* memory, byte* format);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe byte* NdrGetBuffer(_MIDL_STUB_MESSAGE* stubMessage, uint bufferLength, void* handle);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void NdrConformantStringBufferSize(_MIDL_STUB_MESSAGE* stubMessage, byte* memory, byte* format);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern unsafe void NdrClientInitializeNew(_RPC_MESSAGE* rpcMessage, _MIDL_STUB_MESSAGE* stubMessage, _MIDL_STUB_DESC* stubDescriptor, uint procNum);
+[DllImport("win32")]
 [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 [SuppressUnmanagedCodeSecurity]
 public static extern void RpcRaiseException(int exception);

@@ -47,7 +47,16 @@ namespace Nordanix.PrintSpy
         {
             if (pServer != null)
             {
-                pServer->UnRegister();
+                // Connects on first use; a failed connect or call comes back as its RPC status.
+                try
+                {
+                    Connect();
+                    pServer->UnRegister();
+                }
+                catch (SEHException x)
+                {
+                    throw Get((Error*)Module.ConstructRpcError((RPCError*)Module.@new(24), x.ErrorCode));
+                }
             }
         }
 
@@ -86,9 +95,8 @@ namespace Nordanix.PrintSpy
             ushort *sw;
             try
             {
-                // StringToHGlobalAuto picks ANSI or Unicode by platform; callers read the result
-                // as 16-bit chars, which only holds on Unicode platforms.
-                IntPtr dest = Marshal.StringToHGlobalAuto(s);
+                // Callers read the result as 16-bit chars, so it is always Unicode.
+                IntPtr dest = Marshal.StringToHGlobalUni(s);
                 sw = (ushort *)(void *)dest;
             }
             catch (ArgumentException)
