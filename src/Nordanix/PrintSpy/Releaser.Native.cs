@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace Nordanix.PrintSpy
 {
     public partial class Releaser
