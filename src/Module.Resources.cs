@@ -56,15 +56,15 @@ public static unsafe int LoadString(CStringW *self, HINSTANCE__ *hInstance, uint
 /// null text, which the format prints as "(null)".
 /// </summary>
 public static unsafe void LoadSystemErrorMessage(Error *self) {
+    int code = *(int *) ((byte *) self + 16);
     CStringW format;
     Module.ConstructString(&format, (ushort *) *(int *) ((byte *) self + 4));
     int systemText = 0;
     // FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_IGNORE_INSERTS | FORMAT_MESSAGE_FROM_SYSTEM
-    Module.FormatMessageW(0x1300, null, (uint) *(int *) ((byte *) self + 16), 0, 
-            (ushort *) &systemText, 0, null);
+    Module.FormatMessageW(0x1300, null, (uint) code, 0, (ushort *) &systemText, 0, null);
     // The arguments are an x86 va_list: one 4-byte slot each.
     int * args = stackalloc int[2];
-    args[0] = *(int *) ((byte *) self + 16);
+    args[0] = code;
     args[1] = systemText;
     CSimpleStringW * text = (CSimpleStringW *) ((byte *) self + 20);
     ushort * pszFormat = Module.GetString((CSimpleStringW *) &format);

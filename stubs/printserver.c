@@ -16,17 +16,7 @@
 #include <string.h>
 #include <sys/socket.h>
 #include <unistd.h>
-
-static int transfer(int s, void *data, size_t size, int sending)
-{
-    for (size_t done = 0; done < size;) {
-        ssize_t n = sending ? send(s, (char *)data + done, size - done, MSG_NOSIGNAL)
-                            : recv(s, (char *)data + done, size - done, 0);
-        if (n <= 0) return 0;
-        done += n;
-    }
-    return 1;
-}
+#include "transfer.h"
 
 /* The station's name from the NDR string: maximum count, offset, actual count, UTF-16 characters
    with their terminator. Characters outside ASCII are kept as '?'. */

@@ -23,6 +23,7 @@
 #include <sys/mman.h>
 #include <sys/socket.h>
 #include <unistd.h>
+#include "transfer.h"
 
 typedef uint16_t WCHAR;
 
@@ -445,17 +446,6 @@ unsigned char *NdrGetBuffer(MIDL_STUB_MESSAGE *stubMessage, unsigned length, Bin
     if (rpcMessage->Connection < 0) RpcRaiseException(1722);
     setBuffer(stubMessage, lowAlloc(length), length);
     return stubMessage->Buffer;
-}
-
-static int transfer(int s, void *data, size_t size, int sending)
-{
-    for (size_t done = 0; done < size;) {
-        ssize_t n = sending ? send(s, (char *)data + done, size - done, MSG_NOSIGNAL)
-                            : recv(s, (char *)data + done, size - done, 0);
-        if (n <= 0) return 0;
-        done += n;
-    }
-    return 1;
 }
 
 /* Sends the request up to bufferEnd and takes the reply in its place. A lost connection is
