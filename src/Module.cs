@@ -1140,22 +1140,22 @@ public static unsafe bool DisconnectRpcClient(RPCClient *self) {
 /// </summary>
 public static unsafe void DescribeRpcError(RPCError *self) {
     uint errorCode = (uint) (*(int *) ((byte *) self + 16));
-    HINSTANCE__ * authInstance, endpointInstance;
+    HINSTANCE__ * procedureInstance, endpointInstance;
     if (errorCode == 1722u) {
         HINSTANCE__ * serverInstance = Module.AtlFindStringResourceInstance(104, 0);
         if (serverInstance != null)
             Module.LoadString((CStringW *) ((byte *) self + 20), serverInstance, 104);
     } else
         if (errorCode == 1753u) {
-            endpointInstance = (HINSTANCE__ *) Module.AtlFindStringResourceInstance(105, 0);
+            endpointInstance = Module.AtlFindStringResourceInstance(105, 0);
             if (endpointInstance != null)
                 Module.LoadString((CStringW *) ((byte *) self + 20), 
-                    (HINSTANCE__ *) endpointInstance, 105);
+                    endpointInstance, 105);
         } else
             if (errorCode == 1745u) {
-                authInstance = Module.AtlFindStringResourceInstance(106, 0);
-                if (authInstance != null)
-                    Module.LoadString((CStringW *) ((byte *) self + 20), authInstance, 106);
+                procedureInstance = Module.AtlFindStringResourceInstance(106, 0);
+                if (procedureInstance != null)
+                    Module.LoadString((CStringW *) ((byte *) self + 20), procedureInstance, 106);
             } else {
                 *(int *) ((byte *) self + 4) = 102;
                 Module.LoadSystemErrorMessage((Error *) self);
