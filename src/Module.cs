@@ -350,7 +350,7 @@ public static unsafe int InitCriticalSection(CComCriticalSection *self) {
         int errorCode;
         // Only the one exception code checked here maps to out of memory. Every other code becomes
         // E_FAIL.
-        if (Marshal.GetExceptionCode() != -1073741801)
+        if (Marshal.GetExceptionCode() != unchecked((int)0xC0000017)) // STATUS_NO_MEMORY
             errorCode = unchecked((int)0x80004005); // E_FAIL
         else
             errorCode = unchecked((int)0x8007000E); // E_OUTOFMEMORY
@@ -505,11 +505,11 @@ public static unsafe void AttachRegKey(CRegKey *self, HKEY__ *hKey) {
 
 public static unsafe int AtlWinModuleInit(_ATL_WIN_MODULE70 *pWinModule) {
     if (pWinModule == null)
-        return unchecked((int)0x80070057); // -2147024809
+        return unchecked((int)0x80070057); // E_INVALIDARG
     // The first field must equal 44 or the call fails with an invalid-argument HRESULT. This is
     // checked before anything is written, so a bad structure is left untouched.
     if (*(int *) pWinModule != 44)
-        return unchecked((int)0x80070057); // -2147024809
+        return unchecked((int)0x80070057); // E_INVALIDARG
     *(int *) ((byte *) pWinModule + 28) = 0;
     return Module.InitCriticalSection((CComCriticalSection *) 
                 ((byte *) pWinModule + 4));
@@ -559,7 +559,7 @@ public static unsafe ushort* GetAtomAt(AtomArray *self, int nIndex) {
         return (ushort *) (nIndex * 2 + *(int *) self);
     // An out-of-range index raises a structured exception with flag 1, which makes it
     // non-continuable. The following return is reached only if that exception is somehow resumed.
-    Module.RaiseException(unchecked((uint)3221225612L), 1, 0, null);
+    Module.RaiseException(0xC000008C, 1, 0, null); // EXCEPTION_ARRAY_BOUNDS_EXCEEDED
     return null;
 }
 
