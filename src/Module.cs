@@ -347,14 +347,12 @@ public static unsafe int InitCriticalSection(CComCriticalSection *self) {
     try {
         Module.InitializeCriticalSection((_RTL_CRITICAL_SECTION *) self);
     } catch {
-        int errorCode;
         // Only the one exception code checked here maps to out of memory. Every other code becomes
         // E_FAIL.
         if (Marshal.GetExceptionCode() != unchecked((int)0xC0000017)) // STATUS_NO_MEMORY
-            errorCode = unchecked((int)0x80004005); // E_FAIL
+            result = unchecked((int)0x80004005); // E_FAIL
         else
-            errorCode = unchecked((int)0x8007000E); // E_OUTOFMEMORY
-        result = errorCode;
+            result = unchecked((int)0x8007000E); // E_OUTOFMEMORY
     }
     return result;
 }
