@@ -1068,7 +1068,7 @@ public static unsafe void DisconnectPrintSpyServer(PrintSpyServer* self) {
 public static unsafe void* DeleteError(Error *self, uint flags) {
     Module.DestroyError(self);
     if ((flags & 1) != 0)
-        Module.delete((void *) self);
+        Module.delete(self);
     return self;
 }
 
@@ -1078,7 +1078,7 @@ public static unsafe void* DeleteError(Error *self, uint flags) {
 public static unsafe void* DeleteRpcError(RPCError *self, uint flags) {
     Module.DestroyRpcError(self);
     if ((flags & 1) != 0)
-        Module.delete((void *) self);
+        Module.delete(self);
     return self;
 }
 
@@ -1089,7 +1089,7 @@ public static unsafe void* DeleteRpcError(RPCError *self, uint flags) {
 public static unsafe void* DeletePrintSpyServer(PrintSpyServer *self, uint flags) {
     Module.DestroyPrintSpyServer(self);
     if ((flags & 1) != 0)
-        Module.delete((void *) self);
+        Module.delete(self);
     return self;
 }
 
@@ -1100,7 +1100,7 @@ public static unsafe void* DeletePrintSpyServer(PrintSpyServer *self, uint flags
 public static unsafe void* DeleteCryptKey(CryptKey *self, uint flags) {
     Module.DestroyCryptKey(self);
     if ((flags & 1) != 0)
-        Module.delete((void *) self);
+        Module.delete(self);
     return self;
 }
 
