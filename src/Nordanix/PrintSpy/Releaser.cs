@@ -68,7 +68,7 @@ namespace Nordanix.PrintSpy
             ReleaseNative();
         }
 
-         public void Open(string asAddress, string asPort)
+        public void Open(string asAddress, string asPort)
         {
             // Open only stores the address and port; nothing connects here, and bConnected stays
             // unchanged.
@@ -103,11 +103,11 @@ namespace Nordanix.PrintSpy
             {
                 // Both failure paths return null rather than throwing, so callers must check for
                 // null before passing the pointer to native code.
-                return ((ushort *)0);
+                return null;
             }
             catch (OutOfMemoryException)
             {
-                return ((ushort *)0);
+                return null;
             }
 
             return (sw);
