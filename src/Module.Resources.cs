@@ -45,8 +45,7 @@ public static unsafe int LoadString(CStringW *self, HINSTANCE__ *hInstance, uint
         return 0;
     ushort * text = (ushort *) ((byte *) image + 2);
     int length = Module.GetBaseTypeLength(text, *(ushort *) image);
-    Module.CopyChars(Module.GetBuffer((CSimpleStringW *) self, length), text, length);
-    Module.SetLength((CSimpleStringW *) self, length);
+    Module.SetString((CSimpleStringW *) self, text, length);
     return 1;
 }
 
