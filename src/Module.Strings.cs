@@ -138,10 +138,7 @@ public static unsafe void Append(CSimpleStringW *self, ushort *pszSrc, int nLeng
 }
 
 public static unsafe void AppendChar(CSimpleStringW *self, ushort ch) {
-    int oldLength = *(int *) ((byte *) Module.GetStringData(self) + 4);
-    ushort * buffer = Module.GetBuffer(self, oldLength + 1);
-    buffer[oldLength] = ch;
-    Module.SetLength(self, oldLength + 1);
+    Module.Append(self, &ch, 1);
 }
 
 [SpecialName]
